@@ -18,7 +18,15 @@ namespace AD300A
             Disconnection,
             PreAlarm,
             Alarm,
-            ButtonAlarm
+            ButtonAlarm,
+            Pretest,
+            PSU,
+            General,
+            AddCSC,
+            AddRemoteMimic,
+            AddRemoteControl,
+            AddPSU,
+            AddAnalogue
         }
         public static readonly Dictionary<int, string> ETypesDesc;
         public ETypes etype = ETypes.Unknown;

@@ -15,7 +15,7 @@ namespace AD300A
         /// <summary>
         /// Version of this library.
         /// </summary>
-        public string Version
+        public static string Version
         {
             get { return typeof(FireAlarm).Assembly.GetName().Version.ToString(); }
         }

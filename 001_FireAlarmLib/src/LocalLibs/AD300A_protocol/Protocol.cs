@@ -2,7 +2,7 @@ namespace AD300A
 {
   using System;
   using System.Net.Sockets;
-  using FireAlarm;
+  using static FireAlarm;
 
   /// <summary>
   /// Handles the low level details about the FenridorDecoder 300 computer protocol. 

@@ -1,0 +1,68 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
+
+namespace FireAlarm.Tests
+{
+    /// <summary>
+    /// The FireAlarmTcp program started as a process, as users start it, with its output collected.
+    /// </summary>
+    public sealed class ProgramProcess : IDisposable
+    {
+        private readonly Process process;
+        private readonly List<string> lines = new List<string>();
+
+        public ProgramProcess(params string[] args)
+        {
+            var info = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, UseShellExecute = false };
+            info.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "FireAlarmTcp.dll"));
+            foreach (string arg in args)
+                info.ArgumentList.Add(arg);
+            process = new Process { StartInfo = info };
+            process.OutputDataReceived += (sender, e) => { if (e.Data != null) lock (lines) lines.Add(e.Data); };
+            process.Start();
+            process.BeginOutputReadLine();
+        }
+
+        public string Output
+        {
+            get { lock (lines) return string.Join("\n", lines); }
+        }
+
+        public bool HasExited(int timeoutMs)
+        {
+            bool exited = process.WaitForExit(timeoutMs);
+            if (exited)
+                process.WaitForExit();
+            return exited;
+        }
+
+        /// <summary>
+        /// Waits until a line of output from the index 'from' on contains the text; returns its index.
+        /// </summary>
+        public int WaitForLine(string text, int from = 0, int timeoutMs = 10000)
+        {
+            var watch = Stopwatch.StartNew();
+            while (watch.ElapsedMilliseconds < timeoutMs)
+            {
+                lock (lines)
+                {
+                    int index = lines.FindIndex(from, line => line.Contains(text));
+                    if (index >= 0)
+                        return index;
+                }
+                Thread.Sleep(20);
+            }
+            throw new TimeoutException("no output line with '" + text + "' in:\n" + Output);
+        }
+
+        public void Dispose()
+        {
+            if (!process.HasExited)
+                process.Kill();
+            process.Dispose();
+        }
+    }
+}
