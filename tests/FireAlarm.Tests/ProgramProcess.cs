@@ -40,18 +40,17 @@ namespace FireAlarm.Tests
         }
 
         /// <summary>
-        /// Waits until a line of output from the index 'from' on contains the text; returns its index.
+        /// Waits until a line of output contains the text.
         /// </summary>
-        public int WaitForLine(string text, int from = 0, int timeoutMs = 10000)
+        public void WaitForLine(string text)
         {
             var watch = Stopwatch.StartNew();
-            while (watch.ElapsedMilliseconds < timeoutMs)
+            while (watch.ElapsedMilliseconds < 10000)
             {
                 lock (lines)
                 {
-                    int index = lines.FindIndex(from, line => line.Contains(text));
-                    if (index >= 0)
-                        return index;
+                    if (lines.Exists(line => line.Contains(text)))
+                        return;
                 }
                 Thread.Sleep(20);
             }
