@@ -42,23 +42,38 @@ namespace FireAlarm.Tests
     {
         public readonly NicStandIn Nic = new NicStandIn(0, 3);
         public readonly ProgramProcess Program;
-        private readonly TcpClient client;
-        private readonly StreamReader reader;
+        public readonly int Port;
+        private TcpClient client;
+        private StreamReader reader;
 
         public Gateway(params string[] options)
         {
             Nic.StartStatusChecks(1000);
             var probe = new TcpListener(IPAddress.Any, 0);
             probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            Port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
 
-            Program = new ProgramProcess(new[] { "--server_port", port.ToString(), "--fa_device_port", Nic.Port.ToString() }.Concat(options).ToArray());
+            Program = new ProgramProcess(new[] { "--server_port", Port.ToString(), "--fa_device_port", Nic.Port.ToString() }.Concat(options).ToArray());
             Program.WaitForLine("TCP server listening");
             if (!Nic.WaitForConnection(10000))
                 throw new TimeoutException("the library did not connect to the stand-in");
+            Connect();
+        }
+
+        /// <summary>
+        /// Ends the client's connection and connects a new client, which the program serves after the ones waiting.
+        /// </summary>
+        public void Reconnect()
+        {
+            client.Dispose();
+            Connect();
+        }
+
+        private void Connect()
+        {
             client = new TcpClient();
-            client.Connect(IPAddress.Loopback, port);
+            client.Connect(IPAddress.Loopback, Port);
             client.ReceiveTimeout = 10000;
             reader = new StreamReader(client.GetStream(), Encoding.ASCII);
         }

@@ -1,5 +1,7 @@
 using System;
 using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using AD300A;
 using Xunit;
@@ -37,6 +39,21 @@ namespace FireAlarm.Tests
                 while (gateway.ReadLine() == "ping") { }
                 Assert.InRange(watch.ElapsedMilliseconds, 2500, 9000);
                 gateway.Program.WaitForLine("client 1 disconnected");
+            }
+        }
+
+        [Fact]
+        public void ClientThatDropsAtOnceLeavesTheNextOneServed()
+        {
+            using (var gateway = new Gateway())
+            {
+                var dropped = new TcpClient { LingerState = new LingerOption(true, 0) };
+                dropped.Connect(IPAddress.Loopback, gateway.Port);
+                dropped.Close();
+                gateway.Reconnect();
+
+                Assert.Equal("favi,1;" + AD300A.FireAlarm.Version + ",3", gateway.Request("FAVI,1"));
+                gateway.Program.WaitForLine("client 2 disconnected");
             }
         }
 
