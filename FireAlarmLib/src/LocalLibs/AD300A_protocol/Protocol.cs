@@ -57,16 +57,16 @@ namespace AD300A
         LogRxPacket(packet);
         }
 
-      int command = packet.buffer[5];
+      int type = packet.buffer[Packet.idx_type];
 
       // Broadcast packets
-      if (command == 27)
+      if (type == (int)Packet.MsgTypes.Broadcast)
         {
         packetWasHandled = HandleBroadcastPacket(packet);
         }
       // Individual packets with us as receiver
-      else if (command == 26 &&
-               packet.buffer[2] == myFireNetAddress)
+      else if (type == (int)Packet.MsgTypes.Individual &&
+               packet.buffer[Packet.idx_dest] == myFireNetAddress)
         {
         packetWasHandled = HandleIndividualPacket(packet, stream);
         }
@@ -77,23 +77,23 @@ namespace AD300A
       {
       bool retVal = true;
 
-      int broadcastCode = packet.buffer[6];
+      int broadcastCode = packet.buffer[Packet.idx_code];
 
       switch (broadcastCode)
         {
-        case 1:  // Reset button pressed
+        case (int)Packet.BCodes.Reset:  // Reset button pressed
           eventList.Add(new Event(Event.ETypes.Reset, packet));
           break;
-        case 2:  // Activate sirens button pressed
+        case (int)Packet.BCodes.ActivateSirens:  // Activate sirens button pressed
           eventList.Add(new Event(Event.ETypes.ActivateSirens, packet));
           break;
-        case 3:  // Silence sirens button pressed
+        case (int)Packet.BCodes.SilenceSirens:  // Silence sirens button pressed
           eventList.Add(new Event(Event.ETypes.SilenceSirens, packet));
           break;
-        case 4:  // Accept button pressed
+        case (int)Packet.BCodes.Accepted:  // Accept button pressed
           eventList.Add(new Event(Event.ETypes.Accepted, packet));
           break;
-        case 5:  // Evacuation signal button pressed
+        case (int)Packet.BCodes.Evacuation:  // Evacuation signal button pressed
           eventList.Add(new Event(Event.ETypes.Evacuation, packet));
           break;
         default:
@@ -107,11 +107,11 @@ namespace AD300A
       {
       bool retVal = true;
 
-      int eventCode = packet.buffer[6];
+      int eventCode = packet.buffer[Packet.idx_code];
 
       switch (eventCode)
         {
-        case 0:
+        case (int)Packet.ICodes.StatusCheck:
           // Re-sync if necessary
           if (shouldResync)
             {
@@ -125,48 +125,48 @@ namespace AD300A
             }
           break;
         // Slave remote display
-        case 1:
+        case (int)Packet.ICodes.SlaveDisplay:
           SendAck(packet, Packet.AckCodes.SlaveRemoteDisplay, true, stream);
           break;
         // Remote display
-        case 2:
+        case (int)Packet.ICodes.MasterDisplay:
           SendAck(packet, Packet.AckCodes.RemoteDisplay, true, stream);
           break;
         // Auto search repeaters
-        case 3:
+        case (int)Packet.ICodes.Autosearch:
           SendAck(packet, Packet.AckCodes.AutosearchRepeater, false, stream);
           break;
           // Perform sound/visualization tests
-        case 4:
+        case (int)Packet.ICodes.Resync:
           SendAck(packet, Packet.AckCodes.OK, false, stream);
           break;
-        case 15:
+        case (int)Packet.ICodes.Reserved:
           SendAck(packet, Packet.AckCodes.OK, false, stream);
           break;
-        case 16:  // Fault event
+        case (int)Packet.ICodes.Fault:  // Fault event
           SendAck(packet, Packet.AckCodes.Fault, true, stream);
           eventList.Add(new Event(Event.ETypes.Fault, packet));
           break;
-        case 17:  // Disconnection event
+        case (int)Packet.ICodes.Disconnection:  // Disconnection event
           SendAck(packet, Packet.AckCodes.Disconnection, true, stream);
           eventList.Add(new Event(Event.ETypes.Disconnection, packet));
           break;
-        case 18:  // Pre-alarm event
+        case (int)Packet.ICodes.PreAlarm:  // Pre-alarm event
           SendAck(packet, Packet.AckCodes.PreAlarm, true, stream);
           eventList.Add(new Event(Event.ETypes.PreAlarm, packet));
           break;
-        case 19:  // Alarm event
+        case (int)Packet.ICodes.Alarm:  // Alarm event
           SendAck(packet, Packet.AckCodes.Alarm, true, stream);
           eventList.Add(new Event(Event.ETypes.Alarm, packet));
           break;
-        case 20:  // Button alarm event
+        case (int)Packet.ICodes.ButtonAlarm:  // Button alarm event
           SendAck(packet, Packet.AckCodes.ButtonAlarm, true, stream);
           eventList.Add(new Event(Event.ETypes.ButtonAlarm, packet));
           break;
-        case 120: // Reload IP addresses and names
+        case (int)Packet.ICodes.Connect: // Reload IP addresses and names
           SendAck(packet, Packet.AckCodes.OK, false, stream);
           break;
-        case 125: // Reload names and status info
+        case (int)Packet.ICodes.Disconnect: // Reload names and status info
           SendAck(packet, Packet.AckCodes.OK, false, stream);
           break;
         default:
@@ -188,7 +188,7 @@ namespace AD300A
       if (sendExtended)
         {
         // Received data length which might be zero
-        int length = 10 + rx[4]; // includes crc's
+        int length = Packet.basicPacketSize + rx[Packet.idx_extSize]; // includes crc's
         if (length > rx.Length || length > ack.Length)
           {
           return false;
@@ -198,14 +198,14 @@ namespace AD300A
       else
         {
         // 10 bytes including the crc's
-        Buffer.BlockCopy(rx, 0, ack, 0, 10);
-        ack[4] = 0; // We are not sending any data in the optional field
+        Buffer.BlockCopy(rx, 0, ack, 0, Packet.basicPacketSize);
+        ack[Packet.idx_extSize] = 0; // We are not sending any data in the optional field
         }
 
-      ack[3] = rx[2]; // rx[2] is the sender address, ack[3] is the receiver address
-      ack[2] = rx[3]; // rx[3] is the receiver address, ack[2] is the sender address
-      ack[5] = 0x1c;
-      ack[6] = (byte)ackCode;
+      ack[Packet.idx_sender] = rx[Packet.idx_dest]; // the receiver of rx sends the ack
+      ack[Packet.idx_dest] = rx[Packet.idx_sender]; // to the sender of rx
+      ack[Packet.idx_type] = (byte)Packet.MsgTypes.Ack;
+      ack[Packet.idx_code] = (byte)ackCode;
 
       // Log the ACK if logging is enabled
       if (logMode >= LogModes.RxTx)
@@ -217,14 +217,14 @@ namespace AD300A
 
     private void LogRxPacket(Packet packet)
       {
-      int command = packet.buffer[5];
-      int sender = packet.buffer[2];
-      int eventCode = packet.buffer[6];
+      int type = packet.buffer[Packet.idx_type];
+      int destination = packet.buffer[Packet.idx_dest];
+      int eventCode = packet.buffer[Packet.idx_code];
 
       // Is the packet going to us or broadcast?
-      bool directedAtMe = sender == 0xff || sender == myFireNetAddress;
+      bool directedAtMe = destination == 0xff || destination == myFireNetAddress;
       // Is the packet a status message?
-      bool isStatusMessage = command == 26 && eventCode == 0;
+      bool isStatusMessage = type == (int)Packet.MsgTypes.Individual && eventCode == (int)Packet.ICodes.StatusCheck;
 
       // Conditions for logging
       bool shouldAdd =
