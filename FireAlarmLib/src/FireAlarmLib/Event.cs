@@ -54,34 +54,35 @@ namespace AD300A
             etype = eventType;
             if (eventType >= ETypes.Fault && eventType <= ETypes.ButtonAlarm)
             {
-                central = buffer[10];
-                loop = buffer[11];
-                zone = buffer[12];
-                address = buffer[13];
-                value = buffer[21];
-                eptype = buffer[14];
+                central = buffer[Packet.eidx_central];
+                loop = buffer[Packet.eidx_loop];
+                zone = buffer[Packet.eidx_zone];
+                address = buffer[Packet.eidx_address];
+                value = buffer[Packet.eidx_value];
+                eptype = buffer[Packet.eidx_eptype];
 
                 try
                 {
-                    timestamp = new DateTime(buffer[19] * 100 + buffer[20], buffer[18], buffer[17],
-                                                    buffer[15], buffer[16], 0);
+                    timestamp = new DateTime(buffer[Packet.eidx_date + 2] * 100 + buffer[Packet.eidx_date + 3],
+                                             buffer[Packet.eidx_date + 1], buffer[Packet.eidx_date],
+                                             buffer[Packet.eidx_time], buffer[Packet.eidx_time + 1], 0);
                 }
                 catch (ArgumentOutOfRangeException)
                 {
                     timestamp = new DateTime(0);
                 }
 
-                if ((eventType == ETypes.Fault && buffer[21] >= 100) ||
-                    (eventType == ETypes.Disconnection && buffer[11] == 0 && buffer[12] == 0) ||
-                    (eventType == ETypes.Alarm && buffer[11] == 0) )
+                if ((eventType == ETypes.Fault && buffer[Packet.eidx_value] >= 100) ||
+                    (eventType == ETypes.Disconnection && buffer[Packet.eidx_loop] == 0 && buffer[Packet.eidx_zone] == 0) ||
+                    (eventType == ETypes.Alarm && buffer[Packet.eidx_loop] == 0) )
                 {
-                    desc1 = GetDescBytes(buffer, 24, 40);
+                    desc1 = GetDescBytes(buffer, Packet.eidx_zoneDesc, 40);
                     desc2 = new byte[0];
                 }
                 else
                 {
-                    desc1 = GetDescBytes(buffer, 24, 20);
-                    desc2 = GetDescBytes(buffer, 44, 20);
+                    desc1 = GetDescBytes(buffer, Packet.eidx_zoneDesc, Packet.eidx_descSize);
+                    desc2 = GetDescBytes(buffer, Packet.eidx_pointDesc, Packet.eidx_descSize);
                 }
             }
         }

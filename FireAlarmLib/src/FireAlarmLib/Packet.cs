@@ -192,25 +192,25 @@ namespace AD300A
             int extSize = buffer[idx_extSize];
             if (extSize > 0)
             {
-                if (type == (int)MsgTypes.Individual && (code >= 16) && (code <= 20))
+                if (type == (int)MsgTypes.Individual && (code >= (int)ICodes.Fault) && (code <= (int)ICodes.ButtonAlarm))
                 {
                     builder.AppendFormat(", central: {0}, loop: {1}, zone: {2}, address: {3:d2}, type: {4}, value: {5}",
-                        buffer[idx_extPacket + (eidx_central - idx_extPacket)],
-                        buffer[idx_extPacket + (eidx_loop - idx_extPacket)],
-                        buffer[idx_extPacket + (eidx_zone - idx_extPacket)],
-                        buffer[idx_extPacket + (eidx_address - idx_extPacket)],
-                        buffer[idx_extPacket + (eidx_eptype - idx_extPacket)],
-                        buffer[idx_extPacket + (eidx_value - idx_extPacket)]
+                        buffer[eidx_central],
+                        buffer[eidx_loop],
+                        buffer[eidx_zone],
+                        buffer[eidx_address],
+                        buffer[eidx_eptype],
+                        buffer[eidx_value]
                         );
                     builder.AppendFormat(", date: {0:d2}/{1:d2}/{2:d2}{3:d2}",
-                        buffer[idx_extPacket + (eidx_date - idx_extPacket)],
-                        buffer[idx_extPacket + (eidx_date - idx_extPacket) + 1],
-                        buffer[idx_extPacket + (eidx_date - idx_extPacket) + 2],
-                        buffer[idx_extPacket + (eidx_descSize - idx_extPacket)]
+                        buffer[eidx_date],
+                        buffer[eidx_date + 1],
+                        buffer[eidx_date + 2],
+                        buffer[eidx_date + 3]
                         );
                     builder.AppendFormat(", time: {0:d2}:{1:d2}",
-                        buffer[idx_extPacket + (eidx_time - idx_extPacket)],
-                        buffer[idx_extPacket + (eidx_time - idx_extPacket) + 1]
+                        buffer[eidx_time],
+                        buffer[eidx_time + 1]
                         );
                     builder.AppendFormat(", zone:  '{0}', point: '{1}'",
                         GetDescString(buffer, eidx_zoneDesc, eidx_descSize, encoding),
@@ -308,14 +308,14 @@ namespace AD300A
             {
                 if (readingPos == 1)
                 {
-                    if (buffer[0] == header1marker)
+                    if (buffer[idx_header1] == header1marker)
                         bytesToRead = 1;
                     else
                         ClearReceive();
                 }
                 else if (readingPos == 2)
                 {
-                    if (buffer[1] == header2marker)
+                    if (buffer[idx_header2] == header2marker)
                         bytesToRead = basicPacketSize - 2;
                     else
                         ClearReceive();
