@@ -20,7 +20,7 @@ namespace FireAlarmTcp {
 		private const string DefaultPacketLogSize = "1000";
 		private const int DefaultPingIntervalS = 8;
 		private const int DefaultCommandLogLevel = (int) FireAlarmTcpLogger.CommandLogLevel.Info;
-		private const int DefaultDeviceLogLevel = 0;
+		private const int DefaultDeviceLogLevel = (int) AD300A.FireAlarm.LogModes.None;
 
 		private const int MinServerPort = 1024;
 		private const int MaxServerPort = 65535;
@@ -40,8 +40,8 @@ namespace FireAlarmTcp {
 		private const int MaxCommandLogLevel = (int) FireAlarmTcpLogger.CommandLogLevel.Raw;
 		private const int MinPingIntervalS = 1;
 		private const int MaxPingIntervalS = 60;
-		private const int MinDeviceLogLevel = 0;
-		private const int MaxDeviceLogLevel = 3;
+		private const int MinDeviceLogLevel = (int) AD300A.FireAlarm.LogModes.None;
+		private const int MaxDeviceLogLevel = (int) AD300A.FireAlarm.LogModes.AllNet;
 
 		public static readonly string Version = "3";
 

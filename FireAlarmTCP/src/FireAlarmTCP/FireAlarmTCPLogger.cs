@@ -34,7 +34,7 @@ namespace FireAlarmTcp {
 		}
 
 		public static void SetDeviceLogLevel(AD300A.FireAlarm fireAlarmLib, int level) {
-			if (level >= 0 && level <= 3) {
+			if (level >= 0 && level <= (int) AD300A.FireAlarm.LogModes.AllNet) {
 				fireAlarmLib.SetLogMode((AD300A.FireAlarm.LogModes) level);
 			}
 		}
@@ -50,14 +50,14 @@ namespace FireAlarmTcp {
 		}
 
 		public static void LogInfo(string format, params object[] args) {
-			if (commandLogLevel > 0) lock (logPrintingLock) {
+			if (commandLogLevel > CommandLogLevel.Errors) lock (logPrintingLock) {
 				LogPrefix("");
 				logWriter.WriteLine(format, args);
 			}
 		}
 
 		public static void LogCommand(string info, string command) {
-			if (commandLogLevel > 0) lock (logPrintingLock) {
+			if (commandLogLevel > CommandLogLevel.Errors) lock (logPrintingLock) {
 				LogPrefix(info);
 				logWriter.WriteLine(command);
 			}

@@ -153,7 +153,7 @@ namespace FireAlarmTcp {
 		}
 
 
-		////////	poll decive packets, and print them to log
+		////////	poll device packets, and print them to log
 
 		void DeviceLoggerThread(object threadArg) {
 			AD300A.FireAlarm fireAlarmLib = (AD300A.FireAlarm) threadArg;

@@ -12,8 +12,8 @@ namespace FireAlarmTcp {
 		private const int MinCommandLoglevel = (int) FireAlarmTcpLogger.CommandLogLevel.Errors;		// min command log level value
 		private const int MaxCommandLoglevel = (int) FireAlarmTcpLogger.CommandLogLevel.Raw;		// max command log level value
 
-		private const int MinDeviceLoglevel = 0;		// min device log level value
-		private const int MaxDeviceLoglevel = 3;		// max device log level value
+		private const int MinDeviceLoglevel = (int) AD300A.FireAlarm.LogModes.None;		// min device log level value
+		private const int MaxDeviceLoglevel = (int) AD300A.FireAlarm.LogModes.AllNet;		// max device log level value
 
 		////////	runtime data
 
